@@ -1064,7 +1064,7 @@ namespace Library.IO {
             }
             // The base name is passed as the search pattern, so * and ? in it choose several
             // files. Subfolders are not searched.
-            foreach (string a2 in System.IO.Directory.EnumerateFiles(directoryName, basename, SearchOption.TopDirectoryOnly)) {
+            foreach (string a2 in System.IO.Directory.EnumerateFiles(directoryName, basename, System.IO.SearchOption.TopDirectoryOnly)) {
                 _AddRightsToAccessControl(a2);
             }
         }
