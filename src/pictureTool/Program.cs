@@ -2796,7 +2796,7 @@ namespace pictureTool
 															BitmapData bmpData = null;
 															try
 															{
-																bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+																bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
 																stride = bmpData.Stride;
 																var pixels = new byte[bmpData.Stride * bmpData.Height];
 																Marshal.Copy(bmpData.Scan0, pixels, 0, pixels.Length);
@@ -2823,6 +2823,24 @@ namespace pictureTool
 														var frequencyThreshold = 255f / division_;
 														var frequencyValue = 255f / (division_ - 1);
 														float[][][] convertMap = null;
+														// Quantises one channel to division_ levels and spreads the error over the same
+														// channel of the neighbours in kernel ({ dx, dy, weight }), mirrored when direction
+														// is -1 (right to left). Neighbours outside the image are left out.
+														Action<int, int, long, int, float[][], int> diffuseError = (x_, y_, baseIndex, c_, kernel, direction) =>
+														{
+															var value = pixelsForCalc[baseIndex + c_];
+															var level = Math.Min(Math.Max((int)Math.Floor(value / frequencyThreshold), 0), division_ - 1) * frequencyValue;
+															pixelsForCalc[baseIndex + c_] = level;
+															foreach (var k in kernel)
+															{
+																var nx = x_ + (int)k[0] * direction;
+																var ny = y_ + (int)k[1];
+																if ((0 <= nx) && (nx < bitmap.Width) && (ny < bitmap.Height))
+																{
+																	pixelsForCalc[ny * stride + nx * pixelSize + c_] += (value - level) * k[2];
+																}
+															}
+														};
 														Action<int, int, long, int> getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) => { };
 														Action<int, int, long, int> getDitherMatrixValueRight = (x_, y_, baseIndex, c_) => { };
 														switch (colorReductionAlgorithm)
@@ -2836,49 +2854,66 @@ namespace pictureTool
 																		 new float[] { 0.6470588235f, 0.4117647059f, 0.5882352941f, 0.3529411765f }
 																	}
 																);
-																// The dither callbacks in the multi-level branch
-																// have empty bodies, so this loop leaves
-																// pixelsForCalc as read. The written image is then
-																// the 24-bit copy made from the source pixels.
 																getDitherMatrixValueLeft = getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
 																{
+																	pixelsForCalc[baseIndex + c_] = convertMap[y_ % 4][x_ % 4][(int)pixelsForCalc[baseIndex + c_]];
 																};
 																break;
 
 															case ColorReductionAlgorithm.FloydSteinbergDithering:
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																{
-																};
+																	var kernel = new float[][] { new float[] { 1, 0, 7f / 16 }, new float[] { -1, 1, 3f / 16 }, new float[] { 0, 1, 5f / 16 }, new float[] { 1, 1, 1f / 16 } };
+																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
+																	};
+																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
+																	};
+																}
 																break;
 
 															case ColorReductionAlgorithm.SierraLiteDithering:
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																{
-																};
+																	var kernel = new float[][] { new float[] { 1, 0, 2f / 4 }, new float[] { -1, 1, 1f / 4 }, new float[] { 0, 1, 1f / 4 } };
+																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
+																	};
+																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
+																	};
+																}
 																break;
 
 															case ColorReductionAlgorithm.StuckiDithering:
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																{
-																};
+																	var kernel = new float[][] { new float[] { 1, 0, 8f / 42 }, new float[] { 2, 0, 4f / 42 }, new float[] { -1, 1, 2f / 42 }, new float[] { 0, 1, 4f / 42 }, new float[] { 1, 1, 2f / 42 }, new float[] { -1, 2, 1f / 42 }, new float[] { 0, 2, 2f / 42 }, new float[] { 1, 2, 1f / 42 } };
+																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
+																	};
+																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
+																	};
+																}
 																break;
 
 															case ColorReductionAlgorithm.AtkinsonDithering:
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																{
-																};
+																	var kernel = new float[][] { new float[] { 1, 0, 1f / 8 }, new float[] { 2, 0, 1f / 8 }, new float[] { -1, 1, 1f / 8 }, new float[] { 0, 1, 1f / 8 }, new float[] { 1, 1, 1f / 8 }, new float[] { 0, 2, 1f / 8 } };
+																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
+																	};
+																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																	{
+																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
+																	};
+																}
 																break;
 														}
 														// Rows are walked in a serpentine order: even rows
@@ -2955,7 +2990,7 @@ namespace pictureTool
 															BitmapData bmpData = null;
 															try
 															{
-																bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+																bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
 																stride = bmpData.Stride;
 																pixels = new byte[bmpData.Stride * bmpData.Height];
 																Marshal.Copy(bmpData.Scan0, pixels, 0, pixels.Length);
@@ -2995,10 +3030,11 @@ namespace pictureTool
 																	break;
 
 																case ColorReductionAlgorithm.FloydSteinbergDithering:
-																	// Two error rows, current and next, each one wider
-																	// than the image. The extra slot lets x + 1 be
-																	// written at the last column without a bounds check.
-																	errors = new float[][] { new float[bmpData1bpp.Width + 1], new float[bmpData1bpp.Width + 1] };
+																	// Two error rows, current and next, each two wider
+																	// than the image. The extra slots let x + 1, and x + 2
+																	// right to left, be written at the last column
+																	// without a bounds check.
+																	errors = new float[][] { new float[bmpData1bpp.Width + 2], new float[bmpData1bpp.Width + 2] };
 																	getDitherMatrixValueLeft = (x, y) =>
 																	{
 																		var i = pixelSize * x + stride * y;
@@ -3056,7 +3092,7 @@ namespace pictureTool
 																	break;
 
 																case ColorReductionAlgorithm.SierraLiteDithering:
-																	errors = new float[][] { new float[bmpData1bpp.Width + 1], new float[bmpData1bpp.Width + 1] };
+																	errors = new float[][] { new float[bmpData1bpp.Width + 2], new float[bmpData1bpp.Width + 2] };
 																	getDitherMatrixValueLeft = (x, y) =>
 																	{
 																		var i = pixelSize * x + stride * y;
@@ -3339,7 +3375,7 @@ namespace pictureTool
 														BitmapData bmpData = null;
 														try
 														{
-															bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+															bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, bitmap.PixelFormat);
 															stride = bmpData.Stride;
 															pixels = new byte[bmpData.Stride * bmpData.Height];
 															Marshal.Copy(bmpData.Scan0, pixels, 0, pixels.Length);
