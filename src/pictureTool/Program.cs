@@ -2861,59 +2861,51 @@ namespace pictureTool
 																break;
 
 															case ColorReductionAlgorithm.FloydSteinbergDithering:
+																var floydSteinbergKernel = new float[][] { new float[] { 1, 0, 7f / 16 }, new float[] { -1, 1, 3f / 16 }, new float[] { 0, 1, 5f / 16 }, new float[] { 1, 1, 1f / 16 } };
+																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																	var kernel = new float[][] { new float[] { 1, 0, 7f / 16 }, new float[] { -1, 1, 3f / 16 }, new float[] { 0, 1, 5f / 16 }, new float[] { 1, 1, 1f / 16 } };
-																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
-																	};
-																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
-																	};
-																}
+																	diffuseError(x_, y_, baseIndex, c_, floydSteinbergKernel, 1);
+																};
+																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																{
+																	diffuseError(x_, y_, baseIndex, c_, floydSteinbergKernel, -1);
+																};
 																break;
 
 															case ColorReductionAlgorithm.SierraLiteDithering:
+																var sierraLiteKernel = new float[][] { new float[] { 1, 0, 2f / 4 }, new float[] { -1, 1, 1f / 4 }, new float[] { 0, 1, 1f / 4 } };
+																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																	var kernel = new float[][] { new float[] { 1, 0, 2f / 4 }, new float[] { -1, 1, 1f / 4 }, new float[] { 0, 1, 1f / 4 } };
-																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
-																	};
-																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
-																	};
-																}
+																	diffuseError(x_, y_, baseIndex, c_, sierraLiteKernel, 1);
+																};
+																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																{
+																	diffuseError(x_, y_, baseIndex, c_, sierraLiteKernel, -1);
+																};
 																break;
 
 															case ColorReductionAlgorithm.StuckiDithering:
+																var stuckiKernel = new float[][] { new float[] { 1, 0, 8f / 42 }, new float[] { 2, 0, 4f / 42 }, new float[] { -1, 1, 2f / 42 }, new float[] { 0, 1, 4f / 42 }, new float[] { 1, 1, 2f / 42 }, new float[] { -1, 2, 1f / 42 }, new float[] { 0, 2, 2f / 42 }, new float[] { 1, 2, 1f / 42 } };
+																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																	var kernel = new float[][] { new float[] { 1, 0, 8f / 42 }, new float[] { 2, 0, 4f / 42 }, new float[] { -1, 1, 2f / 42 }, new float[] { 0, 1, 4f / 42 }, new float[] { 1, 1, 2f / 42 }, new float[] { -1, 2, 1f / 42 }, new float[] { 0, 2, 2f / 42 }, new float[] { 1, 2, 1f / 42 } };
-																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
-																	};
-																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
-																	};
-																}
+																	diffuseError(x_, y_, baseIndex, c_, stuckiKernel, 1);
+																};
+																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																{
+																	diffuseError(x_, y_, baseIndex, c_, stuckiKernel, -1);
+																};
 																break;
 
 															case ColorReductionAlgorithm.AtkinsonDithering:
+																var atkinsonKernel = new float[][] { new float[] { 1, 0, 1f / 8 }, new float[] { 2, 0, 1f / 8 }, new float[] { -1, 1, 1f / 8 }, new float[] { 0, 1, 1f / 8 }, new float[] { 1, 1, 1f / 8 }, new float[] { 0, 2, 1f / 8 } };
+																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
 																{
-																	var kernel = new float[][] { new float[] { 1, 0, 1f / 8 }, new float[] { 2, 0, 1f / 8 }, new float[] { -1, 1, 1f / 8 }, new float[] { 0, 1, 1f / 8 }, new float[] { 1, 1, 1f / 8 }, new float[] { 0, 2, 1f / 8 } };
-																	getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, 1);
-																	};
-																	getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
-																	{
-																		diffuseError(x_, y_, baseIndex, c_, kernel, -1);
-																	};
-																}
+																	diffuseError(x_, y_, baseIndex, c_, atkinsonKernel, 1);
+																};
+																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																{
+																	diffuseError(x_, y_, baseIndex, c_, atkinsonKernel, -1);
+																};
 																break;
 														}
 														// Rows are walked in a serpentine order: even rows
