@@ -35,13 +35,13 @@ namespace pictureTool.Tests {
         [Fact]
         public void InputsKeepSwitchOrderAndNaturalOrderWithinEach() {
             string folder = Tool.NewFolder();
-            foreach (string name in new[] { "n10.png", "n2.png", "n1.png", "a.png" }) {
+            foreach (string name in new[] { "n10.png", "n2.png", "n1.png", "B.png", "a.png" }) {
                 Tool.Make(folder, name, 4, 4, (x, y) => Color.Red);
             }
-            var (code, output) = Tool.Run(folder, "-i", "n*.png", "-i", "a.png", "-o", "out.png", "-debug");
+            var (code, output) = Tool.Run(folder, "-i", "n*.png", "-i", "?.png", "-o", "out.png", "-debug");
             Assert.Equal(0, code);
-            Assert.Contains("[n1.png]\n[n2.png]\n[n10.png]\n[a.png]\n", output);
-            for (int i = 1; i <= 4; i++) {
+            Assert.Contains("[n1.png]\n[n2.png]\n[n10.png]\n[a.png]\n[B.png]\n", output);
+            for (int i = 1; i <= 5; i++) {
                 Assert.True(File.Exists(Path.Combine(folder, $"out_{i}.png")));
             }
         }
