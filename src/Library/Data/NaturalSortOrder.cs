@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Library.Data.NaturalSortOrder {
@@ -36,7 +35,7 @@ namespace Library.Data.NaturalSortOrder {
                         return result;
                     }
                 } else {
-                    int result = string.Compare(x[i].ToString(), y[j].ToString(), StringComparison.OrdinalIgnoreCase);
+                    int result = char.ToUpperInvariant(x[i]).CompareTo(char.ToUpperInvariant(y[j]));
                     if (result != 0) {
                         return result;
                     }
