@@ -2835,7 +2835,7 @@ namespace pictureTool
 															{
 																var nx = x_ + (int)k[0] * direction;
 																var ny = y_ + (int)k[1];
-																if ((0 <= nx) && (nx < bitmap.Width) && (ny < bitmap.Height))
+																if ((0 <= nx) && (nx < outBmpData.Width) && (ny < outBmpData.Height))
 																{
 																	pixelsForCalc[ny * stride + nx * pixelSize + c_] += (value - level) * k[2];
 																}
