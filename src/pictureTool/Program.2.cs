@@ -1027,9 +1027,9 @@ namespace pictureTool
             // compression setting.
             if( bmpTiff == null) return EncoderValue.ColorTypeCMYK;
             EncoderValue result = EncoderValue.ColorTypeCMYK;
-            // GetPropertyItem throws when the tag is absent, so the null check below does not
-            // cover an image without a compression tag.
-            var propertyItem = bmpTiff.GetPropertyItem(PROPERTY_ID_TIFF_COMPRESSION);
+            // GetPropertyItem throws when the tag is absent, so it is asked only for a listed tag;
+            // an image without a compression tag gets null and keeps the CMYK marker.
+            var propertyItem = (Array.IndexOf(bmpTiff.PropertyIdList, PROPERTY_ID_TIFF_COMPRESSION) < 0) ? null : bmpTiff.GetPropertyItem(PROPERTY_ID_TIFF_COMPRESSION);
             // The TIFF compression tag is a 16-bit value, so only a 2-byte item is decoded; any
             // other length leaves the CMYK marker.
             if (propertyItem != null && propertyItem.Value.Length == 2)

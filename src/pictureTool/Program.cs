@@ -653,6 +653,11 @@ namespace pictureTool
 						return;
 					}
 				}
+				else
+				{
+					Result(3, "入力画像ファイルが指定されていません。");
+					return;
+				}
 				if (debug)
 				{
 					debugLog.WriteLine("パラメーター 入力画像ファイル");
@@ -665,8 +670,6 @@ namespace pictureTool
 				}
 
 				var outPictureFileName = "";
-				// Code 4 also covers a missing -i: the input list is empty, and the run goes on to
-				// this check.
 				if (sw.ContainsKey(SWITCH_OUTPUT_IMAGE_FILENAME) && (0 < sw[SWITCH_OUTPUT_IMAGE_FILENAME].Count) && (0 < sw[SWITCH_OUTPUT_IMAGE_FILENAME][0].Length))
 				{
 					outPictureFileName = sw[SWITCH_OUTPUT_IMAGE_FILENAME][0];

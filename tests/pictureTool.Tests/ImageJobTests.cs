@@ -152,6 +152,7 @@ namespace pictureTool.Tests {
         [Theory]
         [InlineData(2, "-z")]
         [InlineData(3, "-i")]
+        [InlineData(3, "-o out.png")]
         [InlineData(4, "-i in.png")]
         [InlineData(5, "-i none*.png -o out.png")]
         [InlineData(6, "-i in.png -o missing/out.png")]
