@@ -190,6 +190,7 @@ namespace Library.IO {
                     // UTF-8
                     addIndex = 0;
                     checkInterval = 1;
+                    fs.Seek(3, SeekOrigin.Begin);
                 }
                 // The UTF-16 checks run only when no longer mark matched.
                 if (addIndex < 0 && 1 < readBytes) {
@@ -197,15 +198,17 @@ namespace Library.IO {
                         // UTF-16LE
                         addIndex = 0;
                         checkInterval = 2;
+                        fs.Seek(2, SeekOrigin.Begin);
                     } else if (header[0] == 0xFE && header[1] == 0xFF) {
                         // UTF-16BE
                         addIndex = 1;
                         checkInterval = 2;
+                        fs.Seek(2, SeekOrigin.Begin);
                     }
                 }
                 // Without a recognised mark the four header bytes are file content, so the stream
-                // goes back to the start. With a mark, reading goes on from offset 4. Offset 4 is
-                // a whole number of two-byte and four-byte units, so code-unit alignment is kept.
+                // goes back to the start. With a mark, reading goes on right after it, so
+                // code-unit alignment is kept.
                 if (addIndex < 0) {
                     // Single Byte Character
                     addIndex = 0;
@@ -1036,12 +1039,12 @@ namespace Library.IO {
                     } catch { }
                 }
                 var isDirty = false;
-                // If the account has rules but none covers the rights, SetAccessRule replaces that
-                // account's Allow rules with the new rule. If the account has no rule at all, the
+                // If the account has rules but none covers the rights, AddAccessRule adds the
+                // rights to that account's Allow rules. If the account has no rule at all, the
                 // new rule is added.
                 if (isGrouPOrUserNameExists) {
                     if (!isRightsExists) {
-                        sec?.SetAccessRule(rule);
+                        sec?.AddAccessRule(rule);
                         isDirty = true;
                     }
                 } else {

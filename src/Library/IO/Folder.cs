@@ -256,9 +256,9 @@ namespace Library.IO
 				{
 					if (!rightsFound)
 					{
-						// SetAccessRule replaces the identity's existing allow rules with this one
-						// instead of adding to them.
-						acl?.SetAccessRule(folderAccessRule);
+						// AddAccessRule adds the rights to the identity's existing allow rules
+						// instead of replacing them.
+						acl?.AddAccessRule(folderAccessRule);
 						changed = true;
 					}
 				}
@@ -568,6 +568,7 @@ namespace Library.IO
 		}
 		public void FileName(string fileName)
 		{
+			writer?.Dispose();
 			writer = new StreamWriter(fileName, true, new UTF8Encoding());
 			// Lines end in a single "\n" and are flushed at once, so a crash loses no finished
 			// line.
