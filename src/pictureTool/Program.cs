@@ -1934,7 +1934,7 @@ namespace pictureTool
 
 										if (sw.ContainsKey(SWITCH_TRIMMING) || sw.ContainsKey(SWITCH_TRIMMING_MARGIN))
 										{
-											var trimmingPositionPiexl = new PositionValue(
+											var trimmingPositionPixel = new PositionValue(
 												PositionValue.HorizontalPositionType.Left,
 												0,
 												LengthValue.UnitType.Pixel,
@@ -1942,13 +1942,13 @@ namespace pictureTool
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var trimmingSizePiexl = new SizeValue(
+											var trimmingSizePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var trimmingExtentsPiexl = new SizeValue(
+											var trimmingExtentsPixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
@@ -1957,29 +1957,29 @@ namespace pictureTool
 											if (sw.ContainsKey(SWITCH_TRIMMING_MARGIN))
 											{
 												marginValue.SetParameterForPixel(workResolutionValue, bitmap);
-												trimmingPositionPiexl.Horizontal.Value = marginValue.Left.ToPixel();
-												trimmingPositionPiexl.Vertical.Value = marginValue.Top.ToPixel();
+												trimmingPositionPixel.Horizontal.Value = marginValue.Left.ToPixel();
+												trimmingPositionPixel.Vertical.Value = marginValue.Top.ToPixel();
 												// The margin form is turned into left, top, width
 												// and height, using the trimming margin's own left
 												// and top values as the origin. Example: -tm 100,50
 												// on an 800x600 image gives 50,100,700,400.
-												trimmingSizePiexl.Width.Value = trimmingExtentsPiexl.Width.Value = bitmap.Width - marginValue.Right.ToPixel() - marginValue.Left.ToPixel();
-												trimmingSizePiexl.Height.Value = trimmingExtentsPiexl.Height.Value = bitmap.Height - marginValue.Top.ToPixel() - marginValue.Bottom.ToPixel();
+												trimmingSizePixel.Width.Value = trimmingExtentsPixel.Width.Value = bitmap.Width - marginValue.Right.ToPixel() - marginValue.Left.ToPixel();
+												trimmingSizePixel.Height.Value = trimmingExtentsPixel.Height.Value = bitmap.Height - marginValue.Top.ToPixel() - marginValue.Bottom.ToPixel();
 												if (debug)
 												{
 													debugLog.WriteLine("マージンを通常のトリミング範囲(左、上、幅、高さ)に調整しつつピクセルに変換");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("左");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPiexl.Horizontal.Value, marginValue.Left.Value, marginValue.Left.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Horizontal.Value, marginValue.Left.Value, marginValue.Left.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("上");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPiexl.Vertical.Value, marginValue.Top.Value, marginValue.Top.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Vertical.Value, marginValue.Top.Value, marginValue.Top.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("幅");
-													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePiexl.Width.Value, bitmap.Width, marginValue.Right.Value, marginValue.Right.Unit, marginValue.Left.Value, marginValue.Left.Unit);
+													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Width.Value, bitmap.Width, marginValue.Right.Value, marginValue.Right.Unit, marginValue.Left.Value, marginValue.Left.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("高さ");
-													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePiexl.Height.Value, bitmap.Height, marginValue.Top.Value, marginValue.Top.Unit, marginValue.Bottom.Value, marginValue.Bottom.Unit);
+													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Height.Value, bitmap.Height, marginValue.Top.Value, marginValue.Top.Unit, marginValue.Bottom.Value, marginValue.Bottom.Unit);
 													debugLog.WriteLine("");
 												}
 											}
@@ -1987,51 +1987,51 @@ namespace pictureTool
 											{
 												trimmingPosition.SetParameterForPixel(workResolutionValue, bitmap);
 												trimmingSize.SetParameterForPixel(workResolutionValue, bitmap);
-												trimmingPositionPiexl.Horizontal.Value = trimmingPosition.Horizontal.ToPixel();
-												trimmingPositionPiexl.Vertical.Value = trimmingPosition.Vertical.ToPixel();
-												trimmingSizePiexl.Width.Value = trimmingExtentsPiexl.Width.Value = trimmingSize.Width.ToPixel();
-												trimmingSizePiexl.Height.Value = trimmingExtentsPiexl.Height.Value = trimmingSize.Height.ToPixel();
+												trimmingPositionPixel.Horizontal.Value = trimmingPosition.Horizontal.ToPixel();
+												trimmingPositionPixel.Vertical.Value = trimmingPosition.Vertical.ToPixel();
+												trimmingSizePixel.Width.Value = trimmingExtentsPixel.Width.Value = trimmingSize.Width.ToPixel();
+												trimmingSizePixel.Height.Value = trimmingExtentsPixel.Height.Value = trimmingSize.Height.ToPixel();
 												if (debug)
 												{
 													debugLog.WriteLine("トリミング範囲をピクセルに変換");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("左");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPiexl.Horizontal.Value, trimmingPosition.Horizontal.Value, trimmingPosition.Horizontal.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Horizontal.Value, trimmingPosition.Horizontal.Value, trimmingPosition.Horizontal.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("上");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPiexl.Vertical.Value, trimmingPosition.Vertical.Value, trimmingPosition.Vertical.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Vertical.Value, trimmingPosition.Vertical.Value, trimmingPosition.Vertical.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("幅");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingSizePiexl.Width.Value, trimmingSize.Width.Value, trimmingSize.Width.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingSizePixel.Width.Value, trimmingSize.Width.Value, trimmingSize.Width.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("高さ");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingSizePiexl.Height.Value, trimmingSize.Height.Value, trimmingSize.Height.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingSizePixel.Height.Value, trimmingSize.Height.Value, trimmingSize.Height.Unit);
 													debugLog.WriteLine("");
 												}
 											}
 
 											// Width and height are clamped so the crop ends at the
-											// image edge. trimmingExtentsPiexl keeps the requested
+											// image edge. trimmingExtentsPixel keeps the requested
 											// size, so a crop that is fully outside the image can
 											// still produce a blank canvas of that size.
-											if (bitmap.Width < (trimmingPositionPiexl.Horizontal.Value + trimmingSizePiexl.Width.Value))
+											if (bitmap.Width < (trimmingPositionPixel.Horizontal.Value + trimmingSizePixel.Width.Value))
 											{
-												trimmingSizePiexl.Width.Value = bitmap.Width - trimmingPositionPiexl.Horizontal.Value;
+												trimmingSizePixel.Width.Value = bitmap.Width - trimmingPositionPixel.Horizontal.Value;
 											}
-											if (bitmap.Height < (trimmingPositionPiexl.Vertical.Value + trimmingSizePiexl.Height.Value))
+											if (bitmap.Height < (trimmingPositionPixel.Vertical.Value + trimmingSizePixel.Height.Value))
 											{
-												trimmingSizePiexl.Height.Value = bitmap.Height - trimmingPositionPiexl.Vertical.Value;
+												trimmingSizePixel.Height.Value = bitmap.Height - trimmingPositionPixel.Vertical.Value;
 											}
 
-											var isTrimmingRange = (0 < trimmingSizePiexl.Width.Value) && (0 < trimmingSizePiexl.Height.Value);
-											var isTrimmingExtentsPiexl = (0 < trimmingExtentsPiexl.Width.Value) && (0 < trimmingExtentsPiexl.Height.Value);
+											var isTrimmingRange = (0 < trimmingSizePixel.Width.Value) && (0 < trimmingSizePixel.Height.Value);
+											var isTrimmingExtentsPixel = (0 < trimmingExtentsPixel.Width.Value) && (0 < trimmingExtentsPixel.Height.Value);
 											var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR];
 											var drawBackgroundColor = !inputBitmapPixelFormatAlpha || sw.ContainsKey(SWITCH_BACKGROUND_COLOR);
 											if (debug)
 											{
 												debugLog.WriteLine("トリミング");
 												debugLog.WriteLine("");
-												debugLog.WriteLine("{0}, {1}, {2}, {3}", trimmingPositionPiexl.Horizontal.Value, trimmingPositionPiexl.Vertical.Value, trimmingSizePiexl.Width.Value, trimmingSizePiexl.Height.Value);
+												debugLog.WriteLine("{0}, {1}, {2}, {3}", trimmingPositionPixel.Horizontal.Value, trimmingPositionPixel.Vertical.Value, trimmingSizePixel.Width.Value, trimmingSizePixel.Height.Value);
 												debugLog.WriteLine("");
 												if (drawBackgroundColor)
 												{
@@ -2045,9 +2045,9 @@ namespace pictureTool
 													debugLog.WriteLine("");
 												}
 												debugLog.WriteLine("背景サイズ");
-												debugLog.WriteLine("  {0}, {1}", trimmingExtentsPiexl.Width.Value, trimmingExtentsPiexl.Height.Value);
+												debugLog.WriteLine("  {0}, {1}", trimmingExtentsPixel.Width.Value, trimmingExtentsPixel.Height.Value);
 												debugLog.WriteLine("");
-												if (isTrimmingExtentsPiexl && !isTrimmingRange)
+												if (isTrimmingExtentsPixel && !isTrimmingRange)
 												{
 													debugLog.WriteLine("トリミング範囲が完全に画像の外 (背景色のみの画像となる)");
 													debugLog.WriteLine("");
@@ -2056,7 +2056,7 @@ namespace pictureTool
 											// Rounded values are compared, so a crop that matches
 											// the whole image within rounding is skipped, and
 											// bitmapChanged stays false.
-											if ((trimmingPositionPiexl.Horizontal.ToRoundInt() == 0) && (trimmingPositionPiexl.Vertical.ToRoundInt() == 0) && (trimmingSizePiexl.Width.ToRoundInt() == bitmap.Width) && (trimmingSizePiexl.Height.ToRoundInt() == bitmap.Height))
+											if ((trimmingPositionPixel.Horizontal.ToRoundInt() == 0) && (trimmingPositionPixel.Vertical.ToRoundInt() == 0) && (trimmingSizePixel.Width.ToRoundInt() == bitmap.Width) && (trimmingSizePixel.Height.ToRoundInt() == bitmap.Height))
 											{
 												if (debug)
 												{
@@ -2071,7 +2071,7 @@ namespace pictureTool
 												// is clamped to nothing but still has a positive
 												// requested extent only produces a background-only
 												// image.
-												if (!isTrimmingExtentsPiexl)
+												if (!isTrimmingExtentsPixel)
 												{
 													Result(35, "トリミング範囲が存在しません。 (トリミング範囲の幅または高さがマイナス値)");
 													if (debug)
@@ -2087,17 +2087,17 @@ namespace pictureTool
 														// The origin is rounded but the size is floored, so
 														// fractional pixels never reach past the clamped
 														// edge.
-														bitmap = bb.Clone(new Rectangle(trimmingPositionPiexl.Horizontal.ToRoundInt(), trimmingPositionPiexl.Vertical.ToRoundInt(), trimmingSizePiexl.Width.ToFloorInt(), trimmingSizePiexl.Height.ToFloorInt()), bb.PixelFormat);
+														bitmap = bb.Clone(new Rectangle(trimmingPositionPixel.Horizontal.ToRoundInt(), trimmingPositionPixel.Vertical.ToRoundInt(), trimmingSizePixel.Width.ToFloorInt(), trimmingSizePixel.Height.ToFloorInt()), bb.PixelFormat);
 													}
 													else
 													{
 														var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
-														bitmap = new Bitmap(trimmingExtentsPiexl.Width.ToRoundInt(), trimmingExtentsPiexl.Height.ToRoundInt(), pf);
+														bitmap = new Bitmap(trimmingExtentsPixel.Width.ToRoundInt(), trimmingExtentsPixel.Height.ToRoundInt(), pf);
 														if (drawBackgroundColor)
 														{
 															using (var graphics = Graphics.FromImage(bitmap))
 															{
-																graphics.FillRectangle(backgroundBrush, 0, 0, trimmingExtentsPiexl.Width.ToRoundInt(), trimmingExtentsPiexl.Height.ToRoundInt());
+																graphics.FillRectangle(backgroundBrush, 0, 0, trimmingExtentsPixel.Width.ToRoundInt(), trimmingExtentsPixel.Height.ToRoundInt());
 															}
 														}
 														bitmapChanged = true;
@@ -2112,7 +2112,7 @@ namespace pictureTool
 
 										if (sw.ContainsKey(SWITCH_SIZE) || sw.ContainsKey(SWITCH_WIDTH) || sw.ContainsKey(SWITCH_HEIGHT))
 										{
-											var sizeValuePiexl = new SizeValue(
+											var sizeValuePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
@@ -2121,16 +2121,16 @@ namespace pictureTool
 											sizeValue.SetParameterForPixel(workResolutionValue, bitmap);
 											if (sw.ContainsKey(SWITCH_SIZE))
 											{
-												sizeValuePiexl.Width.Value = sizeValue.Width.ToPixel();
-												sizeValuePiexl.Height.Value = sizeValue.Height.ToPixel();
+												sizeValuePixel.Width.Value = sizeValue.Width.ToPixel();
+												sizeValuePixel.Height.Value = sizeValue.Height.ToPixel();
 												if (debug)
 												{
 													debugLog.WriteLine("幅と高さをピクセルに変換");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("幅");
-													debugLog.WriteLine("  {0} = {1} {2}", sizeValuePiexl.Width.Value, sizeValue.Width.Value, sizeValue.Width.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", sizeValuePixel.Width.Value, sizeValue.Width.Value, sizeValue.Width.Unit);
 													debugLog.WriteLine("高さ");
-													debugLog.WriteLine("  {0} = {1} {2}", sizeValuePiexl.Height.Value, sizeValue.Height.Value, sizeValue.Height.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", sizeValuePixel.Height.Value, sizeValue.Height.Value, sizeValue.Height.Unit);
 													debugLog.WriteLine("");
 												}
 											}
@@ -2138,25 +2138,25 @@ namespace pictureTool
 											{
 												if (sw.ContainsKey(SWITCH_WIDTH))
 												{
-													sizeValuePiexl.Width.Value = sizeValue.Width.ToPixel();
+													sizeValuePixel.Width.Value = sizeValue.Width.ToPixel();
 													if (debug)
 													{
 														debugLog.WriteLine("幅をピクセルに変換");
 														debugLog.WriteLine("");
 														debugLog.WriteLine("幅");
-														debugLog.WriteLine("  {0} = {1} {2}", sizeValuePiexl.Width.Value, sizeValue.Width.Value, sizeValue.Width.Unit);
+														debugLog.WriteLine("  {0} = {1} {2}", sizeValuePixel.Width.Value, sizeValue.Width.Value, sizeValue.Width.Unit);
 														debugLog.WriteLine("");
 													}
 												}
 												if (sw.ContainsKey(SWITCH_HEIGHT))
 												{
-													sizeValuePiexl.Height.Value = sizeValue.Height.ToPixel();
+													sizeValuePixel.Height.Value = sizeValue.Height.ToPixel();
 													if (debug)
 													{
 														debugLog.WriteLine("高さをピクセルに変換");
 														debugLog.WriteLine("");
 														debugLog.WriteLine("高さ");
-														debugLog.WriteLine("  {0} = {1} {2}", sizeValuePiexl.Height.Value, sizeValue.Height.Value, sizeValue.Height.Unit);
+														debugLog.WriteLine("  {0} = {1} {2}", sizeValuePixel.Height.Value, sizeValue.Height.Value, sizeValue.Height.Unit);
 														debugLog.WriteLine("");
 													}
 												}
@@ -2165,17 +2165,17 @@ namespace pictureTool
 											// If both resize dimensions round to 0 (for example -s
 											// *,*), the current size is used. The -awh and -fa
 											// steps then run against the image's own size.
-											if ((sizeValuePiexl.Width.ToRoundInt() == 0) && (sizeValuePiexl.Height.ToRoundInt() == 0))
+											if ((sizeValuePixel.Width.ToRoundInt() == 0) && (sizeValuePixel.Height.ToRoundInt() == 0))
 											{
-												sizeValuePiexl.Width.Value = bitmap.Width;
-												sizeValuePiexl.Height.Value = bitmap.Height;
+												sizeValuePixel.Width.Value = bitmap.Width;
+												sizeValuePixel.Height.Value = bitmap.Height;
 											}
-											if ((0 < sizeValuePiexl.Width.ToRoundInt()) && (0 < sizeValuePiexl.Height.ToRoundInt()))
+											if ((0 < sizeValuePixel.Width.ToRoundInt()) && (0 < sizeValuePixel.Height.ToRoundInt()))
 											{
 												if (sw.ContainsKey(SWITCH_AUTO_WIDTH_HEIGHT))
 												{
 													var bitmapLongSide = bitmap.Height < bitmap.Width;
-													var sizeLongSide = sizeValuePiexl.Height.Value < sizeValuePiexl.Width.Value;
+													var sizeLongSide = sizeValuePixel.Height.Value < sizeValuePixel.Width.Value;
 													if (bitmapLongSide != sizeLongSide)
 													{
 														// -awh treats the two values as long side and short
@@ -2183,12 +2183,12 @@ namespace pictureTool
 														// orientation differs from the image's. Example:
 														// 800,600 on a portrait 1000x2000 image becomes
 														// 600,800.
-														sizeValuePiexl.Width.Swap(sizeValuePiexl.Height);
+														sizeValuePixel.Width.Swap(sizeValuePixel.Height);
 														if (debug)
 														{
 															debugLog.WriteLine("幅と高さを長い辺と短い辺に切り替え");
 															debugLog.WriteLine("");
-															debugLog.WriteLine("{0}, {1} → {2}, {3}", sizeValuePiexl.Height.Value, sizeValuePiexl.Width.Value, sizeValuePiexl.Width.Value, sizeValuePiexl.Height.Value);
+															debugLog.WriteLine("{0}, {1} → {2}, {3}", sizeValuePixel.Height.Value, sizeValuePixel.Width.Value, sizeValuePixel.Width.Value, sizeValuePixel.Height.Value);
 															debugLog.WriteLine("");
 														}
 													}
@@ -2212,14 +2212,14 @@ namespace pictureTool
 													// Example: 2000x1000 into 600,600 at equal dpi gives
 													// ratios 3.33 and 1.67, so the width of 600 is kept
 													// and the height becomes 300.
-													var zoomRatio = bitmap.Width / currBitmapResolutionValue.Horizontal.Value / (sizeValuePiexl.Width.Value / workResolutionValue.Horizontal.Value);
-													if (bitmap.Height / currBitmapResolutionValue.Vertical.Value / (sizeValuePiexl.Height.Value / workResolutionValue.Vertical.Value) < zoomRatio)
+													var zoomRatio = bitmap.Width / currBitmapResolutionValue.Horizontal.Value / (sizeValuePixel.Width.Value / workResolutionValue.Horizontal.Value);
+													if (bitmap.Height / currBitmapResolutionValue.Vertical.Value / (sizeValuePixel.Height.Value / workResolutionValue.Vertical.Value) < zoomRatio)
 													{
-														sizeValuePiexl.Height.Value = -1;
+														sizeValuePixel.Height.Value = -1;
 													}
 													else
 													{
-														sizeValuePiexl.Width.Value = -1;
+														sizeValuePixel.Width.Value = -1;
 													}
 													if (debug)
 													{
@@ -2232,27 +2232,27 @@ namespace pictureTool
 											// in from the other side to keep the current aspect
 											// ratio. If both sides are unusable, this produces 0
 											// or NaN.
-											if (sizeValuePiexl.Width.ToRoundInt() <= 0)
+											if (sizeValuePixel.Width.ToRoundInt() <= 0)
 											{
-												sizeValuePiexl.Width.Value = sizeValuePiexl.Height.Value / bitmap.Height * bitmap.Width;
+												sizeValuePixel.Width.Value = sizeValuePixel.Height.Value / bitmap.Height * bitmap.Width;
 												if (debug)
 												{
 													debugLog.WriteLine("アスペクト比維持で指定された幅に調整");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("幅");
-													debugLog.WriteLine("  {0} = {1} / {2} * {3}", sizeValuePiexl.Width.Value, sizeValuePiexl.Height.Value, bitmap.Height, bitmap.Width);
+													debugLog.WriteLine("  {0} = {1} / {2} * {3}", sizeValuePixel.Width.Value, sizeValuePixel.Height.Value, bitmap.Height, bitmap.Width);
 													debugLog.WriteLine("");
 												}
 											}
-											if (sizeValuePiexl.Height.ToRoundInt() <= 0)
+											if (sizeValuePixel.Height.ToRoundInt() <= 0)
 											{
-												sizeValuePiexl.Height.Value = sizeValuePiexl.Width.Value / bitmap.Width * bitmap.Height;
+												sizeValuePixel.Height.Value = sizeValuePixel.Width.Value / bitmap.Width * bitmap.Height;
 												if (debug)
 												{
 													debugLog.WriteLine("アスペクト比維持で指定された高さに調整");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("高さ");
-													debugLog.WriteLine("  {0} = {1} / {2} * {3}", sizeValuePiexl.Height.Value, sizeValuePiexl.Width.Value, bitmap.Width, bitmap.Height);
+													debugLog.WriteLine("  {0} = {1} / {2} * {3}", sizeValuePixel.Height.Value, sizeValuePixel.Width.Value, bitmap.Width, bitmap.Height);
 													debugLog.WriteLine("");
 												}
 											}
@@ -2260,11 +2260,11 @@ namespace pictureTool
 											{
 												debugLog.WriteLine("リサイズ");
 												debugLog.WriteLine("");
-												debugLog.WriteLine("{0}, {1} → {2}, {3}", bitmap.Width, bitmap.Height, sizeValuePiexl.Width.Value, sizeValuePiexl.Height.Value);
+												debugLog.WriteLine("{0}, {1} → {2}, {3}", bitmap.Width, bitmap.Height, sizeValuePixel.Width.Value, sizeValuePixel.Height.Value);
 												debugLog.WriteLine("");
 											}
 
-											if ((sizeValuePiexl.Width.ToRoundInt() == bitmap.Width) && (sizeValuePiexl.Height.ToRoundInt() == bitmap.Height))
+											if ((sizeValuePixel.Width.ToRoundInt() == bitmap.Width) && (sizeValuePixel.Height.ToRoundInt() == bitmap.Height))
 											{
 												if (debug)
 												{
@@ -2281,13 +2281,13 @@ namespace pictureTool
 												var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
 												using (var b = bitmap)
 												{
-													bitmap = new Bitmap(sizeValuePiexl.Width.ToRoundInt(), sizeValuePiexl.Height.ToRoundInt(), pf);
+													bitmap = new Bitmap(sizeValuePixel.Width.ToRoundInt(), sizeValuePixel.Height.ToRoundInt(), pf);
 													using (var graphics = Graphics.FromImage(bitmap))
 													{
 														graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 														graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 														graphics.CompositingQuality = CompositingQuality.HighQuality;
-														graphics.DrawImage(b, 0, 0, sizeValuePiexl.Width.ToRoundInt(), sizeValuePiexl.Height.ToRoundInt());
+														graphics.DrawImage(b, 0, 0, sizeValuePixel.Width.ToRoundInt(), sizeValuePixel.Height.ToRoundInt());
 													}
 												}
 												bitmapChanged = true;
@@ -2314,19 +2314,19 @@ namespace pictureTool
 
 										if (sw.ContainsKey(SWITCH_PADDING))
 										{
-											var imageSizePiexl = new SizeValue(
+											var imageSizePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var paddingSizePiexl = new SizeValue(
+											var paddingSizePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var pastePositionPiexl = new PositionValue(
+											var pastePositionPixel = new PositionValue(
 												PositionValue.HorizontalPositionType.Left,
 												0,
 												LengthValue.UnitType.Pixel,
@@ -2335,25 +2335,25 @@ namespace pictureTool
 												LengthValue.UnitType.Pixel
 											);
 											paddingValue.SetParameterForPixel(workResolutionValue, bitmap);
-											paddingSizePiexl.Width.Value = imageSizePiexl.Width.Value = bitmap.Width - paddingValue.Left.ToPixel() - paddingValue.Right.ToPixel();
-											paddingSizePiexl.Height.Value = imageSizePiexl.Height.Value = bitmap.Height - paddingValue.Top.ToPixel() - paddingValue.Bottom.ToPixel();
+											paddingSizePixel.Width.Value = imageSizePixel.Width.Value = bitmap.Width - paddingValue.Left.ToPixel() - paddingValue.Right.ToPixel();
+											paddingSizePixel.Height.Value = imageSizePixel.Height.Value = bitmap.Height - paddingValue.Top.ToPixel() - paddingValue.Bottom.ToPixel();
 											// Same ratio test as -fa: the image is scaled to fit
 											// inside the area left by the padding, and the image
 											// is centred on the axis that ends up with slack.
 											// Example: 1000x500 with 100 px padding leaves
 											// 800x300, so the image is drawn at 600x300 with 100
 											// extra pixels on each side horizontally.
-											var zoomRatio = bitmap.Width / currBitmapResolutionValue.Horizontal.Value / (paddingSizePiexl.Width.Value / workResolutionValue.Horizontal.Value);
-											if (bitmap.Height / currBitmapResolutionValue.Vertical.Value / (paddingSizePiexl.Height.Value / workResolutionValue.Vertical.Value) < zoomRatio)
+											var zoomRatio = bitmap.Width / currBitmapResolutionValue.Horizontal.Value / (paddingSizePixel.Width.Value / workResolutionValue.Horizontal.Value);
+											if (bitmap.Height / currBitmapResolutionValue.Vertical.Value / (paddingSizePixel.Height.Value / workResolutionValue.Vertical.Value) < zoomRatio)
 											{
-												imageSizePiexl.Height.Value = (imageSizePiexl.Width.Value / bitmap.Width * bitmap.Height);
+												imageSizePixel.Height.Value = (imageSizePixel.Width.Value / bitmap.Width * bitmap.Height);
 											}
 											else
 											{
-												imageSizePiexl.Width.Value = (imageSizePiexl.Height.Value / bitmap.Height * bitmap.Width);
+												imageSizePixel.Width.Value = (imageSizePixel.Height.Value / bitmap.Height * bitmap.Width);
 											}
-											pastePositionPiexl.Horizontal.Value = paddingValue.Left.ToPixel() + (paddingSizePiexl.Width.Value - imageSizePiexl.Width.Value) / 2;
-											pastePositionPiexl.Vertical.Value = paddingValue.Top.ToPixel() + (paddingSizePiexl.Height.Value - imageSizePiexl.Height.Value) / 2;
+											pastePositionPixel.Horizontal.Value = paddingValue.Left.ToPixel() + (paddingSizePixel.Width.Value - imageSizePixel.Width.Value) / 2;
+											pastePositionPixel.Vertical.Value = paddingValue.Top.ToPixel() + (paddingSizePixel.Height.Value - imageSizePixel.Height.Value) / 2;
 											var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR_PADDING];
 											var drawBackgroundColor = !inputBitmapPixelFormatAlpha || sw.ContainsKey(SWITCH_BACKGROUND_COLOR_PADDING);
 											if (debug)
@@ -2378,13 +2378,13 @@ namespace pictureTool
 												debugLog.WriteLine("  {0}, {1}", bitmap.Width, bitmap.Height);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("貼り付け位置");
-												debugLog.WriteLine("  {0}, {1}", pastePositionPiexl.Horizontal.Value, pastePositionPiexl.Vertical.Value);
+												debugLog.WriteLine("  {0}, {1}", pastePositionPixel.Horizontal.Value, pastePositionPixel.Vertical.Value);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("パディング内部のサイズ");
-												debugLog.WriteLine("  {0}, {1}", paddingSizePiexl.Width.Value, paddingSizePiexl.Height.Value);
+												debugLog.WriteLine("  {0}, {1}", paddingSizePixel.Width.Value, paddingSizePixel.Height.Value);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("縮小サイズ");
-												debugLog.WriteLine("  {0}, {1}", imageSizePiexl.Width.Value, imageSizePiexl.Height.Value);
+												debugLog.WriteLine("  {0}, {1}", imageSizePixel.Width.Value, imageSizePixel.Height.Value);
 												debugLog.WriteLine("");
 											}
 											var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
@@ -2400,12 +2400,12 @@ namespace pictureTool
 													// When the padding uses up the whole image, only the
 													// background is kept. The canvas keeps its original
 													// size either way.
-													if ((0 < paddingSizePiexl.Width.ToRoundInt()) && (0 < paddingSizePiexl.Height.ToRoundInt()))
+													if ((0 < paddingSizePixel.Width.ToRoundInt()) && (0 < paddingSizePixel.Height.ToRoundInt()))
 													{
 														graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 														graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 														graphics.CompositingQuality = CompositingQuality.HighQuality;
-														graphics.DrawImage(b, pastePositionPiexl.Horizontal.ToRoundInt(), pastePositionPiexl.Vertical.ToRoundInt(), imageSizePiexl.Width.ToRoundInt(), imageSizePiexl.Height.ToRoundInt());
+														graphics.DrawImage(b, pastePositionPixel.Horizontal.ToRoundInt(), pastePositionPixel.Vertical.ToRoundInt(), imageSizePixel.Width.ToRoundInt(), imageSizePixel.Height.ToRoundInt());
 													}
 												}
 											}
@@ -2418,13 +2418,13 @@ namespace pictureTool
 
 										if (sw.ContainsKey(SWITCH_MARGIN))
 										{
-											var imageSizePiexl = new SizeValue(
+											var imageSizePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var pastePositionPiexl = new PositionValue(
+											var pastePositionPixel = new PositionValue(
 												PositionValue.HorizontalPositionType.Left,
 												0,
 												LengthValue.UnitType.Pixel,
@@ -2433,10 +2433,10 @@ namespace pictureTool
 												LengthValue.UnitType.Pixel
 											);
 											marginValue2.SetParameterForPixel(workResolutionValue, bitmap);
-											imageSizePiexl.Width.Value = marginValue2.Left.ToPixel() + bitmap.Width + marginValue2.Right.ToPixel();
-											imageSizePiexl.Height.Value = marginValue2.Top.ToPixel() + bitmap.Height + marginValue2.Bottom.ToPixel();
-											pastePositionPiexl.Horizontal.Value = marginValue2.Left.ToPixel();
-											pastePositionPiexl.Vertical.Value = marginValue2.Top.ToPixel();
+											imageSizePixel.Width.Value = marginValue2.Left.ToPixel() + bitmap.Width + marginValue2.Right.ToPixel();
+											imageSizePixel.Height.Value = marginValue2.Top.ToPixel() + bitmap.Height + marginValue2.Bottom.ToPixel();
+											pastePositionPixel.Horizontal.Value = marginValue2.Left.ToPixel();
+											pastePositionPixel.Vertical.Value = marginValue2.Top.ToPixel();
 											var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR_MARGIN];
 											var drawBackgroundColor = !inputBitmapPixelFormatAlpha || sw.ContainsKey(SWITCH_BACKGROUND_COLOR_MARGIN);
 											if (debug)
@@ -2458,10 +2458,10 @@ namespace pictureTool
 													debugLog.WriteLine("");
 												}
 												debugLog.WriteLine("背景サイズ");
-												debugLog.WriteLine("  {0}, {1}", imageSizePiexl.Width.Value, imageSizePiexl.Height.Value);
+												debugLog.WriteLine("  {0}, {1}", imageSizePixel.Width.Value, imageSizePixel.Height.Value);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("貼り付け位置");
-												debugLog.WriteLine("  {0}, {1}", pastePositionPiexl.Horizontal.Value, pastePositionPiexl.Vertical.Value);
+												debugLog.WriteLine("  {0}, {1}", pastePositionPixel.Horizontal.Value, pastePositionPixel.Vertical.Value);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("画像サイズ");
 												debugLog.WriteLine("  {0}, {1}", bitmap.Width, bitmap.Height);
@@ -2470,17 +2470,17 @@ namespace pictureTool
 											var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
 											using (var b = bitmap)
 											{
-												bitmap = new Bitmap(imageSizePiexl.Width.ToRoundInt(), imageSizePiexl.Height.ToRoundInt(), pf);
+												bitmap = new Bitmap(imageSizePixel.Width.ToRoundInt(), imageSizePixel.Height.ToRoundInt(), pf);
 												using (var graphics = Graphics.FromImage(bitmap))
 												{
 													if (drawBackgroundColor)
 													{
-														graphics.FillRectangle(backgroundBrush, 0, 0, imageSizePiexl.Width.ToRoundInt(), imageSizePiexl.Height.ToRoundInt());
+														graphics.FillRectangle(backgroundBrush, 0, 0, imageSizePixel.Width.ToRoundInt(), imageSizePixel.Height.ToRoundInt());
 													}
 													// The margin canvas is the image size plus the
 													// margins, and the image is drawn unscaled at the
 													// left and top margin offset.
-													graphics.DrawImage(b, pastePositionPiexl.Horizontal.ToRoundInt(), pastePositionPiexl.Vertical.ToRoundInt(), b.Width, b.Height);
+													graphics.DrawImage(b, pastePositionPixel.Horizontal.ToRoundInt(), pastePositionPixel.Vertical.ToRoundInt(), b.Width, b.Height);
 												}
 											}
 											bitmapChanged = true;
@@ -2532,7 +2532,7 @@ namespace pictureTool
 												}
 												using (backgroundImage)
 												{
-													var pastePositionPiexl = new PositionValue(
+													var pastePositionPixel = new PositionValue(
 														PositionValue.HorizontalPositionType.Left,
 														0,
 														LengthValue.UnitType.Pixel,
@@ -2546,8 +2546,8 @@ namespace pictureTool
 													// background. Whatever falls outside the canvas is
 													// clipped by drawing.
 													pastePosition.SetParameterForPixel(workResolutionValue, backgroundImage, bitmap);
-													pastePositionPiexl.Horizontal.Value = pastePosition.ToPixelHorizontal();
-													pastePositionPiexl.Vertical.Value = pastePosition.ToPixelVertical();
+													pastePositionPixel.Horizontal.Value = pastePosition.ToPixelHorizontal();
+													pastePositionPixel.Vertical.Value = pastePosition.ToPixelVertical();
 													var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR];
 													// With a background image, the transparency check
 													// uses the background image's pixel format, not the
@@ -2572,7 +2572,7 @@ namespace pictureTool
 															debugLog.WriteLine("");
 														}
 														debugLog.WriteLine("貼り付け位置");
-														debugLog.WriteLine("  {0}, {1}", pastePositionPiexl.Horizontal.Value, pastePositionPiexl.Vertical.Value);
+														debugLog.WriteLine("  {0}, {1}", pastePositionPixel.Horizontal.Value, pastePositionPixel.Vertical.Value);
 														debugLog.WriteLine("");
 														debugLog.WriteLine("画像サイズ");
 														debugLog.WriteLine("  {0}, {1}", bitmap.Width, bitmap.Height);
@@ -2589,7 +2589,7 @@ namespace pictureTool
 																graphics.FillRectangle(backgroundBrush, 0, 0, backgroundImage.Width, backgroundImage.Height);
 															}
 															graphics.DrawImage(backgroundImage, 0, 0, backgroundImage.Width, backgroundImage.Height);
-															graphics.DrawImage(b, pastePositionPiexl.Horizontal.ToRoundInt(), pastePositionPiexl.Vertical.ToRoundInt(), b.Width, b.Height);
+															graphics.DrawImage(b, pastePositionPixel.Horizontal.ToRoundInt(), pastePositionPixel.Vertical.ToRoundInt(), b.Width, b.Height);
 														}
 													}
 												}
@@ -2602,13 +2602,13 @@ namespace pictureTool
 										}
 										else if (sw.ContainsKey(SWITCH_BACKGROUND_SIZE))
 										{
-											var backgroundSizePiexl = new SizeValue(
+											var backgroundSizePixel = new SizeValue(
 												0,
 												LengthValue.UnitType.Pixel,
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											var pastePositionPiexl = new PositionValue(
+											var pastePositionPixel = new PositionValue(
 												PositionValue.HorizontalPositionType.Left,
 												0,
 												LengthValue.UnitType.Pixel,
@@ -2617,11 +2617,11 @@ namespace pictureTool
 												LengthValue.UnitType.Pixel
 											);
 											backgroundSize.SetParameterForPixel(workResolutionValue, bitmap);
-											backgroundSizePiexl.Width.Value = backgroundSize.Width.ToPixel();
-											backgroundSizePiexl.Height.Value = backgroundSize.Height.ToPixel();
-											pastePosition.SetParameterForPixel(workResolutionValue, backgroundSizePiexl, bitmap);
-											pastePositionPiexl.Horizontal.Value = pastePosition.ToPixelHorizontal();
-											pastePositionPiexl.Vertical.Value = pastePosition.ToPixelVertical();
+											backgroundSizePixel.Width.Value = backgroundSize.Width.ToPixel();
+											backgroundSizePixel.Height.Value = backgroundSize.Height.ToPixel();
+											pastePosition.SetParameterForPixel(workResolutionValue, backgroundSizePixel, bitmap);
+											pastePositionPixel.Horizontal.Value = pastePosition.ToPixelHorizontal();
+											pastePositionPixel.Vertical.Value = pastePosition.ToPixelVertical();
 											var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR];
 											var drawBackgroundColor = !inputBitmapPixelFormatAlpha || sw.ContainsKey(SWITCH_BACKGROUND_COLOR);
 											if (debug)
@@ -2629,7 +2629,7 @@ namespace pictureTool
 												debugLog.WriteLine("背景サイズ設定");
 												debugLog.WriteLine("");
 												debugLog.WriteLine("背景サイズ");
-												debugLog.WriteLine("  {0}, {1}", backgroundSizePiexl.Width.Value, backgroundSizePiexl.Height.Value);
+												debugLog.WriteLine("  {0}, {1}", backgroundSizePixel.Width.Value, backgroundSizePixel.Height.Value);
 												debugLog.WriteLine("");
 												if (drawBackgroundColor)
 												{
@@ -2643,7 +2643,7 @@ namespace pictureTool
 													debugLog.WriteLine("");
 												}
 												debugLog.WriteLine("貼り付け位置");
-												debugLog.WriteLine("  {0}, {1}", pastePositionPiexl.Horizontal.Value, pastePositionPiexl.Vertical.Value);
+												debugLog.WriteLine("  {0}, {1}", pastePositionPixel.Horizontal.Value, pastePositionPixel.Vertical.Value);
 												debugLog.WriteLine("");
 												debugLog.WriteLine("画像サイズ");
 												debugLog.WriteLine("  {0}, {1}", bitmap.Width, bitmap.Height);
@@ -2652,14 +2652,14 @@ namespace pictureTool
 											var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
 											using (var b = bitmap)
 											{
-												bitmap = new Bitmap(backgroundSizePiexl.Width.ToRoundInt(), backgroundSizePiexl.Height.ToRoundInt(), pf);
+												bitmap = new Bitmap(backgroundSizePixel.Width.ToRoundInt(), backgroundSizePixel.Height.ToRoundInt(), pf);
 												using (var graphics = Graphics.FromImage(bitmap))
 												{
 													if (drawBackgroundColor)
 													{
-														graphics.FillRectangle(backgroundBrush, 0, 0, backgroundSizePiexl.Width.ToRoundInt(), backgroundSizePiexl.Height.ToRoundInt());
+														graphics.FillRectangle(backgroundBrush, 0, 0, backgroundSizePixel.Width.ToRoundInt(), backgroundSizePixel.Height.ToRoundInt());
 													}
-													graphics.DrawImage(b, pastePositionPiexl.Horizontal.ToRoundInt(), pastePositionPiexl.Vertical.ToRoundInt(), b.Width, b.Height);
+													graphics.DrawImage(b, pastePositionPixel.Horizontal.ToRoundInt(), pastePositionPixel.Vertical.ToRoundInt(), b.Width, b.Height);
 												}
 											}
 											bitmapChanged = true;
