@@ -927,7 +927,7 @@ namespace pictureTool
 					}
 				}
 
-				var marginValue = new FourDirectionsValue();
+				var trimmingMarginValue = new FourDirectionsValue();
 				if (sw.ContainsKey(SWITCH_TRIMMING_MARGIN))
 				{
 					if (sw[SWITCH_TRIMMING_MARGIN].Count == 0)
@@ -936,26 +936,26 @@ namespace pictureTool
 					}
 					try
 					{
-						marginValue.Parse(sw[SWITCH_TRIMMING_MARGIN][0]);
+						trimmingMarginValue.Parse(sw[SWITCH_TRIMMING_MARGIN][0]);
 						if (debug)
 						{
 							debugLog.WriteLine("パラメーター トリミング範囲マージン指定");
 							debugLog.WriteLine("");
 							debugLog.WriteLine("top");
-							debugLog.WriteLine("  value [{0}]", marginValue.Top.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue.Top.Unit);
+							debugLog.WriteLine("  value [{0}]", trimmingMarginValue.Top.Value);
+							debugLog.WriteLine("  unit  [{0}]", trimmingMarginValue.Top.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("right");
-							debugLog.WriteLine("  value [{0}]", marginValue.Right.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue.Right.Unit);
+							debugLog.WriteLine("  value [{0}]", trimmingMarginValue.Right.Value);
+							debugLog.WriteLine("  unit  [{0}]", trimmingMarginValue.Right.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("bottom");
-							debugLog.WriteLine("  value [{0}]", marginValue.Bottom.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue.Bottom.Unit);
+							debugLog.WriteLine("  value [{0}]", trimmingMarginValue.Bottom.Value);
+							debugLog.WriteLine("  unit  [{0}]", trimmingMarginValue.Bottom.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("left");
-							debugLog.WriteLine("  value [{0}]", marginValue.Left.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue.Left.Unit);
+							debugLog.WriteLine("  value [{0}]", trimmingMarginValue.Left.Value);
+							debugLog.WriteLine("  unit  [{0}]", trimmingMarginValue.Left.Unit);
 							debugLog.WriteLine("");
 						}
 					}
@@ -1200,7 +1200,7 @@ namespace pictureTool
 					}
 				}
 
-				var marginValue2 = new FourDirectionsValue();
+				var marginValue = new FourDirectionsValue();
 				if (sw.ContainsKey(SWITCH_MARGIN))
 				{
 					if (sw[SWITCH_MARGIN].Count == 0)
@@ -1209,26 +1209,26 @@ namespace pictureTool
 					}
 					try
 					{
-						marginValue2.Parse(sw[SWITCH_MARGIN][0]);
+						marginValue.Parse(sw[SWITCH_MARGIN][0]);
 						if (debug)
 						{
 							debugLog.WriteLine("パラメーター マージン");
 							debugLog.WriteLine("");
 							debugLog.WriteLine("top");
-							debugLog.WriteLine("  value [{0}]", marginValue2.Top.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue2.Top.Unit);
+							debugLog.WriteLine("  value [{0}]", marginValue.Top.Value);
+							debugLog.WriteLine("  unit  [{0}]", marginValue.Top.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("right");
-							debugLog.WriteLine("  value [{0}]", marginValue2.Right.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue2.Right.Unit);
+							debugLog.WriteLine("  value [{0}]", marginValue.Right.Value);
+							debugLog.WriteLine("  unit  [{0}]", marginValue.Right.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("bottom");
-							debugLog.WriteLine("  value [{0}]", marginValue2.Bottom.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue2.Bottom.Unit);
+							debugLog.WriteLine("  value [{0}]", marginValue.Bottom.Value);
+							debugLog.WriteLine("  unit  [{0}]", marginValue.Bottom.Unit);
 							debugLog.WriteLine("");
 							debugLog.WriteLine("left");
-							debugLog.WriteLine("  value [{0}]", marginValue2.Left.Value);
-							debugLog.WriteLine("  unit  [{0}]", marginValue2.Left.Unit);
+							debugLog.WriteLine("  value [{0}]", marginValue.Left.Value);
+							debugLog.WriteLine("  unit  [{0}]", marginValue.Left.Unit);
 							debugLog.WriteLine("");
 						}
 					}
@@ -1956,30 +1956,30 @@ namespace pictureTool
 											);
 											if (sw.ContainsKey(SWITCH_TRIMMING_MARGIN))
 											{
-												marginValue.SetParameterForPixel(workResolutionValue, bitmap);
-												trimmingPositionPixel.Horizontal.Value = marginValue.Left.ToPixel();
-												trimmingPositionPixel.Vertical.Value = marginValue.Top.ToPixel();
+												trimmingMarginValue.SetParameterForPixel(workResolutionValue, bitmap);
+												trimmingPositionPixel.Horizontal.Value = trimmingMarginValue.Left.ToPixel();
+												trimmingPositionPixel.Vertical.Value = trimmingMarginValue.Top.ToPixel();
 												// The margin form is turned into left, top, width
 												// and height, using the trimming margin's own left
 												// and top values as the origin. Example: -tm 100,50
 												// on an 800x600 image gives 50,100,700,400.
-												trimmingSizePixel.Width.Value = trimmingExtentsPixel.Width.Value = bitmap.Width - marginValue.Right.ToPixel() - marginValue.Left.ToPixel();
-												trimmingSizePixel.Height.Value = trimmingExtentsPixel.Height.Value = bitmap.Height - marginValue.Top.ToPixel() - marginValue.Bottom.ToPixel();
+												trimmingSizePixel.Width.Value = trimmingExtentsPixel.Width.Value = bitmap.Width - trimmingMarginValue.Right.ToPixel() - trimmingMarginValue.Left.ToPixel();
+												trimmingSizePixel.Height.Value = trimmingExtentsPixel.Height.Value = bitmap.Height - trimmingMarginValue.Top.ToPixel() - trimmingMarginValue.Bottom.ToPixel();
 												if (debug)
 												{
 													debugLog.WriteLine("マージンを通常のトリミング範囲(左、上、幅、高さ)に調整しつつピクセルに変換");
 													debugLog.WriteLine("");
 													debugLog.WriteLine("左");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Horizontal.Value, marginValue.Left.Value, marginValue.Left.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Horizontal.Value, trimmingMarginValue.Left.Value, trimmingMarginValue.Left.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("上");
-													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Vertical.Value, marginValue.Top.Value, marginValue.Top.Unit);
+													debugLog.WriteLine("  {0} = {1} {2}", trimmingPositionPixel.Vertical.Value, trimmingMarginValue.Top.Value, trimmingMarginValue.Top.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("幅");
-													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Width.Value, bitmap.Width, marginValue.Right.Value, marginValue.Right.Unit, marginValue.Left.Value, marginValue.Left.Unit);
+													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Width.Value, bitmap.Width, trimmingMarginValue.Right.Value, trimmingMarginValue.Right.Unit, trimmingMarginValue.Left.Value, trimmingMarginValue.Left.Unit);
 													debugLog.WriteLine("");
 													debugLog.WriteLine("高さ");
-													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Height.Value, bitmap.Height, marginValue.Top.Value, marginValue.Top.Unit, marginValue.Bottom.Value, marginValue.Bottom.Unit);
+													debugLog.WriteLine("  {0} = {1} - {2} {3} - {4} {5}", trimmingSizePixel.Height.Value, bitmap.Height, trimmingMarginValue.Top.Value, trimmingMarginValue.Top.Unit, trimmingMarginValue.Bottom.Value, trimmingMarginValue.Bottom.Unit);
 													debugLog.WriteLine("");
 												}
 											}
@@ -2432,11 +2432,11 @@ namespace pictureTool
 												0,
 												LengthValue.UnitType.Pixel
 											);
-											marginValue2.SetParameterForPixel(workResolutionValue, bitmap);
-											imageSizePixel.Width.Value = marginValue2.Left.ToPixel() + bitmap.Width + marginValue2.Right.ToPixel();
-											imageSizePixel.Height.Value = marginValue2.Top.ToPixel() + bitmap.Height + marginValue2.Bottom.ToPixel();
-											pastePositionPixel.Horizontal.Value = marginValue2.Left.ToPixel();
-											pastePositionPixel.Vertical.Value = marginValue2.Top.ToPixel();
+											marginValue.SetParameterForPixel(workResolutionValue, bitmap);
+											imageSizePixel.Width.Value = marginValue.Left.ToPixel() + bitmap.Width + marginValue.Right.ToPixel();
+											imageSizePixel.Height.Value = marginValue.Top.ToPixel() + bitmap.Height + marginValue.Bottom.ToPixel();
+											pastePositionPixel.Horizontal.Value = marginValue.Left.ToPixel();
+											pastePositionPixel.Vertical.Value = marginValue.Top.ToPixel();
 											var backgroundBrush = brushes[SWITCH_BACKGROUND_COLOR_MARGIN];
 											var drawBackgroundColor = !inputBitmapPixelFormatAlpha || sw.ContainsKey(SWITCH_BACKGROUND_COLOR_MARGIN);
 											if (debug)
@@ -2444,7 +2444,7 @@ namespace pictureTool
 												debugLog.WriteLine("マージン設定");
 												debugLog.WriteLine("");
 												debugLog.WriteLine("マージン");
-												debugLog.WriteLine("  {0}, {1}, {2}, {3}", marginValue2.Top.ToPixel(), marginValue2.Right.ToPixel(), marginValue2.Bottom.ToPixel(), marginValue2.Left.ToPixel());
+												debugLog.WriteLine("  {0}, {1}, {2}, {3}", marginValue.Top.ToPixel(), marginValue.Right.ToPixel(), marginValue.Bottom.ToPixel(), marginValue.Left.ToPixel());
 												debugLog.WriteLine("");
 												if (drawBackgroundColor)
 												{
