@@ -81,7 +81,7 @@ namespace pictureTool
 
 				if (0 < leftArgs.Count)
 				{
-					Result(1, "対象外のスイッチが指定されています。 {0}", string.Join(" ", ((IEnumerable<string>)leftArgs).Select((a) => { return ("-" + a); })));
+					Result(1, "対象外のスイッチが指定されています。 {0}", string.Join(" ", leftArgs.Select((a) => { return ("-" + a); })));
 					return;
 				}
 
@@ -762,7 +762,7 @@ namespace pictureTool
 					}
 				}
 
-				var rv = new ResolutionValue();
+				var resolutionValue = new ResolutionValue();
 				if (sw.ContainsKey(SWITCH_RESOLUTION))
 				{
 					if (sw[SWITCH_RESOLUTION].Count == 0)
@@ -771,13 +771,13 @@ namespace pictureTool
 					}
 					try
 					{
-						rv.Parse(sw[SWITCH_RESOLUTION][0]);
+						resolutionValue.Parse(sw[SWITCH_RESOLUTION][0]);
 						if (debug)
 						{
 							debugLog.WriteLine("パラメーター 解像度");
 							debugLog.WriteLine("");
-							debugLog.WriteLine("horizontal [{0}]", rv.Horizontal.Value);
-							debugLog.WriteLine("vertical   [{0}]", rv.Vertical.Value);
+							debugLog.WriteLine("horizontal [{0}]", resolutionValue.Horizontal.Value);
+							debugLog.WriteLine("vertical   [{0}]", resolutionValue.Vertical.Value);
 							debugLog.WriteLine("");
 						}
 					}
@@ -822,13 +822,13 @@ namespace pictureTool
 				// Each background defaults to white when its switch is absent. The debug output
 				// casts these brushes to SolidBrush, so any non-solid brush would fail there.
 				var brushes = new Dictionary<string, Brush>();
-				var BrushKeys = new Dictionary<string, string>()
+				var brushKeys = new Dictionary<string, string>()
 				{
 					{ SWITCH_BACKGROUND_COLOR, "背景色" },
 					{ SWITCH_BACKGROUND_COLOR_PADDING, "パディング背景色" },
 					{ SWITCH_BACKGROUND_COLOR_MARGIN, "マージン背景色" },
 				};
-				foreach (var key in BrushKeys.Keys)
+				foreach (var key in brushKeys.Keys)
 				{
 					brushes[key] = Brushes.White;
 					if (sw.ContainsKey(key))
@@ -852,7 +852,7 @@ namespace pictureTool
 									brushes[key] = new SolidBrush(Color.FromArgb(r, g, b));
 									if (debug)
 									{
-										debugLog.WriteLine("パラメーター {0}", BrushKeys[key]);
+										debugLog.WriteLine("パラメーター {0}", brushKeys[key]);
 										debugLog.WriteLine("");
 										debugLog.WriteLine("R [0x{0:x2}]", r);
 										debugLog.WriteLine("G [0x{0:x2}]", g);
@@ -865,7 +865,7 @@ namespace pictureTool
 						}
 						if (error)
 						{
-							Result(11, "指定された{0}は色コードとして認識できません。 (RGB24ビット16進数で指定してください) '{1}'", BrushKeys[key], sw[key][0]);
+							Result(11, "指定された{0}は色コードとして認識できません。 (RGB24ビット16進数で指定してください) '{1}'", brushKeys[key], sw[key][0]);
 							return;
 						}
 					}
@@ -1727,10 +1727,10 @@ namespace pictureTool
 								// between multi-frame and single-file output.
 								if (outFrameIndex <= 0)
 								{
-									// Despite its name, outIsIndexed means the run will produce
-									// more than one page, from several inputs, several frames or a
-									// page split. That decides whether output names get an _N
-									// suffix and whether failed runs delete their partial files.
+									// outIsIndexed: the run produces more than one page, from
+									// several inputs, several frames or a page split, so output
+									// names get an _N index and a failed run deletes its partial
+									// files.
 									outIsIndexed = (1 < inPictureFileNames.Count) || (1 < frameCount) || splitPage;
 									// Only TIFF is treated as a multi-page output. For GIF and the
 									// other formats, multiple pages are written as numbered files.
@@ -1776,7 +1776,7 @@ namespace pictureTool
 										}
 										var currBitmapResolutionValue = new ResolutionValue(bitmap);
 										var workResolutionValue = new ResolutionValue(currBitmapResolutionValue);
-										var outResolutionValue = new ResolutionValue(rv);
+										var outResolutionValue = new ResolutionValue(resolutionValue);
 										if (debug)
 										{
 											debugLog.ElapsedWriteLine("Input File index {0} Frame index {1} ビットマップの解像度 [{2}] [{3}]", inFileIndex, frameIndex, currBitmapResolutionValue.Horizontal.Value, currBitmapResolutionValue.Vertical.Value);
@@ -1915,10 +1915,10 @@ namespace pictureTool
 												if (rotateFlip != RotateFlipType.RotateNoneFlipNone)
 												{
 													bitmap.RotateFlip(rotateFlip);
-													// After physically rotating, the tag is reset to 1,
-													// which means normal, so viewers don't apply the
-													// rotation a second time.
-													pi.Value = BitConverter.GetBytes((short)1);
+													// After physically rotating, the tag is reset to
+													// Normal, so viewers don't apply the rotation a
+													// second time.
+													pi.Value = BitConverter.GetBytes((short)ExifOrientation.Normal);
 													bitmap.SetPropertyItem(pi);
 												}
 											}
@@ -2298,9 +2298,7 @@ namespace pictureTool
 											}
 										}
 
-										// Both operands test the same switch, so the condition
-										// just means -rf was given.
-										if (sw.ContainsKey(SWITCH_ROTATE_FLIP) || sw.ContainsKey(SWITCH_ROTATE_FLIP))
+										if (sw.ContainsKey(SWITCH_ROTATE_FLIP))
 										{
 											if (rotateFlipType != RotateFlipType.RotateNoneFlipNone)
 											{
