@@ -2818,36 +2818,36 @@ namespace pictureTool
 														// Fewer than 8 bits uses two levels per channel;
 														// otherwise six levels per channel are used, and 6 x
 														// 6 x 6 = 216 colours fit in an 8-bit palette.
-														// Example: division_ = 6 gives a band width of 42.5
+														// Example: division = 6 gives a band width of 42.5
 														// and a level step of 51.
-														var division_ = colorDepthValue < 8 ? 2 : 6;
-														var frequencyThreshold = 255f / division_;
-														var frequencyValue = 255f / (division_ - 1);
+														var division = colorDepthValue < 8 ? 2 : 6;
+														var frequencyThreshold = 255f / division;
+														var frequencyValue = 255f / (division - 1);
 														float[][][] convertMap = null;
-														// Quantises one channel to division_ levels and spreads the error over the same
+														// Quantises one channel to division levels and spreads the error over the same
 														// channel of the neighbours in kernel ({ dx, dy, weight }), mirrored when direction
 														// is -1 (right to left). Neighbours outside the image are left out.
-														Action<int, int, long, int, float[][], int> diffuseError = (x_, y_, baseIndex, c_, kernel, direction) =>
+														Action<int, int, long, int, float[][], int> diffuseError = (x, y, baseIndex, c, kernel, direction) =>
 														{
-															var value = pixelsForCalc[baseIndex + c_];
-															var level = Math.Min(Math.Max((int)Math.Floor(value / frequencyThreshold), 0), division_ - 1) * frequencyValue;
-															pixelsForCalc[baseIndex + c_] = level;
+															var value = pixelsForCalc[baseIndex + c];
+															var level = Math.Min(Math.Max((int)Math.Floor(value / frequencyThreshold), 0), division - 1) * frequencyValue;
+															pixelsForCalc[baseIndex + c] = level;
 															foreach (var k in kernel)
 															{
-																var nx = x_ + (int)k[0] * direction;
-																var ny = y_ + (int)k[1];
+																var nx = x + (int)k[0] * direction;
+																var ny = y + (int)k[1];
 																if ((0 <= nx) && (nx < outBmpData.Width) && (ny < outBmpData.Height))
 																{
-																	pixelsForCalc[ny * stride + nx * pixelSize + c_] += (value - level) * k[2];
+																	pixelsForCalc[ny * stride + nx * pixelSize + c] += (value - level) * k[2];
 																}
 															}
 														};
-														Action<int, int, long, int> getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) => { };
-														Action<int, int, long, int> getDitherMatrixValueRight = (x_, y_, baseIndex, c_) => { };
+														Action<int, int, long, int> getDitherMatrixValueLeft = (x, y, baseIndex, c) => { };
+														Action<int, int, long, int> getDitherMatrixValueRight = (x, y, baseIndex, c) => { };
 														switch (colorReductionAlgorithm)
 														{
 															case ColorReductionAlgorithm.OrderedDithering:
-																convertMap = getConverterArray4(division_, new float[][]
+																convertMap = getConverterMap(division, new float[][]
 																	{
 																		 new float[] { 0.0588235294f, 0.7647058824f, 0.2352941176f, 0.9411764706f },
 																		 new float[] { 0.5294117647f, 0.2941176471f, 0.7058823529f, 0.4705882353f },
@@ -2855,57 +2855,57 @@ namespace pictureTool
 																		 new float[] { 0.6470588235f, 0.4117647059f, 0.5882352941f, 0.3529411765f }
 																	}
 																);
-																getDitherMatrixValueLeft = getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueLeft = getDitherMatrixValueRight = (x, y, baseIndex, c) =>
 																{
-																	pixelsForCalc[baseIndex + c_] = convertMap[y_ % 4][x_ % 4][(int)pixelsForCalc[baseIndex + c_]];
+																	pixelsForCalc[baseIndex + c] = convertMap[y % 4][x % 4][(int)pixelsForCalc[baseIndex + c]];
 																};
 																break;
 
 															case ColorReductionAlgorithm.FloydSteinbergDithering:
 																var floydSteinbergKernel = new float[][] { new float[] { 1, 0, 7f / 16 }, new float[] { -1, 1, 3f / 16 }, new float[] { 0, 1, 5f / 16 }, new float[] { 1, 1, 1f / 16 } };
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueLeft = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, floydSteinbergKernel, 1);
+																	diffuseError(x, y, baseIndex, c, floydSteinbergKernel, 1);
 																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueRight = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, floydSteinbergKernel, -1);
+																	diffuseError(x, y, baseIndex, c, floydSteinbergKernel, -1);
 																};
 																break;
 
 															case ColorReductionAlgorithm.SierraLiteDithering:
 																var sierraLiteKernel = new float[][] { new float[] { 1, 0, 2f / 4 }, new float[] { -1, 1, 1f / 4 }, new float[] { 0, 1, 1f / 4 } };
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueLeft = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, sierraLiteKernel, 1);
+																	diffuseError(x, y, baseIndex, c, sierraLiteKernel, 1);
 																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueRight = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, sierraLiteKernel, -1);
+																	diffuseError(x, y, baseIndex, c, sierraLiteKernel, -1);
 																};
 																break;
 
 															case ColorReductionAlgorithm.StuckiDithering:
 																var stuckiKernel = new float[][] { new float[] { 1, 0, 8f / 42 }, new float[] { 2, 0, 4f / 42 }, new float[] { -1, 1, 2f / 42 }, new float[] { 0, 1, 4f / 42 }, new float[] { 1, 1, 2f / 42 }, new float[] { -1, 2, 1f / 42 }, new float[] { 0, 2, 2f / 42 }, new float[] { 1, 2, 1f / 42 } };
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueLeft = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, stuckiKernel, 1);
+																	diffuseError(x, y, baseIndex, c, stuckiKernel, 1);
 																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueRight = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, stuckiKernel, -1);
+																	diffuseError(x, y, baseIndex, c, stuckiKernel, -1);
 																};
 																break;
 
 															case ColorReductionAlgorithm.AtkinsonDithering:
 																var atkinsonKernel = new float[][] { new float[] { 1, 0, 1f / 8 }, new float[] { 2, 0, 1f / 8 }, new float[] { -1, 1, 1f / 8 }, new float[] { 0, 1, 1f / 8 }, new float[] { 1, 1, 1f / 8 }, new float[] { 0, 2, 1f / 8 } };
-																getDitherMatrixValueLeft = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueLeft = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, atkinsonKernel, 1);
+																	diffuseError(x, y, baseIndex, c, atkinsonKernel, 1);
 																};
-																getDitherMatrixValueRight = (x_, y_, baseIndex, c_) =>
+																getDitherMatrixValueRight = (x, y, baseIndex, c) =>
 																{
-																	diffuseError(x_, y_, baseIndex, c_, atkinsonKernel, -1);
+																	diffuseError(x, y, baseIndex, c, atkinsonKernel, -1);
 																};
 																break;
 														}
@@ -2918,13 +2918,13 @@ namespace pictureTool
 														foreach (var y in Library.Standard.Range(bitmap.Height))
 														{
 															var xList = (y % 2 == 0) ? Library.Standard.Range(bitmap.Width) : Library.Standard.Range(bitmap.Width - 1, -1, -1);
-															var getDitherMatrixValue2 = (y % 2 == 0) ? getDitherMatrixValueLeft : getDitherMatrixValueRight;
+															var getDitherMatrixValue = (y % 2 == 0) ? getDitherMatrixValueLeft : getDitherMatrixValueRight;
 															foreach (var x in xList)
 															{
 																var baseIndex = y * stride + x * pixelSize;
 																for (var c = 0; c < 3; c++)
 																{
-																	getDitherMatrixValue2(x, y, baseIndex, c);
+																	getDitherMatrixValue(x, y, baseIndex, c);
 																}
 															}
 														}
@@ -2945,10 +2945,10 @@ namespace pictureTool
 															b.UnlockBits(outBmpData);
 														}
 													}
-													var pf2 = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
+													var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
 													using (var b2 = bitmap)
 													{
-														bitmap = new Bitmap(b2.Width, b2.Height, pf2);
+														bitmap = new Bitmap(b2.Width, b2.Height, pf);
 														using (var graphics = Graphics.FromImage(bitmap))
 														{
 															graphics.DrawImage(b, 0, 0, b.Width, b.Height);
@@ -3276,10 +3276,10 @@ namespace pictureTool
 																// after every pixel in that row, so the error
 																// buffers advance in step with y.
 																var xList = (y % 2 == 0) ? Library.Standard.Range(bitmap.Width) : Library.Standard.Range(bitmap.Width - 1, -1, -1);
-																var getDitherMatrixValue2 = (y % 2 == 0) ? getDitherMatrixValueLeft : getDitherMatrixValueRight;
+																var getDitherMatrixValue = (y % 2 == 0) ? getDitherMatrixValueLeft : getDitherMatrixValueRight;
 																foreach (var x in xList)
 																{
-																	getDitherMatrixValue2(x, y);
+																	getDitherMatrixValue(x, y);
 																}
 																doDitherMatrixValueLineEnd();
 															}
@@ -3984,24 +3984,24 @@ namespace pictureTool
 				}
 			}
 
-			// Builds a 256-entry lookup that maps a channel value to one of division_ + 1 output
+			// Builds a 256-entry lookup that maps a channel value to one of division + 1 output
 			// levels. tArr holds the upper bound of each band: the first bound is scaled by
-			// threshold, and each later bound adds 255 / division_. fArr holds the level values,
-			// spaced 255 / (division_ - 1) apart and capped at 255. Example: division_ = 2 with
+			// threshold, and each later bound adds 255 / division. fArr holds the level values,
+			// spaced 255 / (division - 1) apart and capped at 255. Example: division = 2 with
 			// threshold 0.5 gives bounds 127.5, 255, 382.5 and levels 0, 255, 255, so values up to
-			// 127 map to 0 and values from 128 up map to 255. division_ must be at least 2; a
+			// 127 map to 0 and values from 128 up map to 255. division must be at least 2; a
 			// value of 1 makes the level step divide by zero.
-			float[] getConverterArray3_2(int division_, float threshold)
+			float[] getConverterArray(int division, float threshold)
 			{
-				var tArr = new float[division_ + 1];
-				var t2 = (float)(255f / division_ / 0.5f * threshold);
+				var tArr = new float[division + 1];
+				var t2 = 255f / division / 0.5f * threshold;
 				tArr[0] = t2;
 				for (var tArrIndex = 1; tArrIndex < tArr.Length; tArrIndex++)
 				{
-					tArr[tArrIndex] = t2 + 255f / division_ * tArrIndex;
+					tArr[tArrIndex] = t2 + 255f / division * tArrIndex;
 				}
-				var frequencyValue = 255f / (division_ - 1f);
-				var fArr = new float[division_ + 1];
+				var frequencyValue = 255f / (division - 1f);
+				var fArr = new float[division + 1];
 				for (var fArrIndex = 0; fArrIndex < fArr.Length; fArrIndex++)
 				{
 					fArr[fArrIndex] = (255 <= (fArrIndex * frequencyValue)) ? 255 : (fArrIndex * frequencyValue);
@@ -4011,7 +4011,7 @@ namespace pictureTool
 				{
 					// tempIndex moves up at most one band per input value. This is correct only
 					// while each band is at least one unit wide, which holds here because the
-					// bounds are about 255 / division_ apart.
+					// bounds are about 255 / division apart.
 					if (tArr[tempIndex] < convertArrayIndex)
 						tempIndex++;
 					convertArray[convertArrayIndex] = fArr[tempIndex];
@@ -4021,15 +4021,15 @@ namespace pictureTool
 
 			// Builds one lookup per dither-matrix cell, in the same row/column shape as the
 			// matrix, so a pixel can index the table by its position modulo the matrix size.
-			float[][][] getConverterArray4(int division_, float[][] matrix)
+			float[][][] getConverterMap(int division, float[][] matrix)
 			{
 				var convertArrayList = new float[matrix.Length][][];
-				for (var ditherMatrixIndex2 = 0; ditherMatrixIndex2 < matrix.Length; ditherMatrixIndex2++)
+				for (var ditherMatrixRowIndex = 0; ditherMatrixRowIndex < matrix.Length; ditherMatrixRowIndex++)
 				{
-					convertArrayList[ditherMatrixIndex2] = new float[matrix[ditherMatrixIndex2].Length][];
-					for (var ditherMatrixIndex3 = 0; ditherMatrixIndex3 < matrix[ditherMatrixIndex2].Length; ditherMatrixIndex3++)
+					convertArrayList[ditherMatrixRowIndex] = new float[matrix[ditherMatrixRowIndex].Length][];
+					for (var ditherMatrixColumnIndex = 0; ditherMatrixColumnIndex < matrix[ditherMatrixRowIndex].Length; ditherMatrixColumnIndex++)
 					{
-						convertArrayList[ditherMatrixIndex2][ditherMatrixIndex3] = getConverterArray3_2(division_, matrix[ditherMatrixIndex2][ditherMatrixIndex3]);
+						convertArrayList[ditherMatrixRowIndex][ditherMatrixColumnIndex] = getConverterArray(division, matrix[ditherMatrixRowIndex][ditherMatrixColumnIndex]);
 					}
 				}
 				return convertArrayList;
