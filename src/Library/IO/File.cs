@@ -94,7 +94,7 @@ namespace Library.IO {
                             fs.Seek(fileAreaInfo.Start, SeekOrigin.Begin);
                             long remSize = fileAreaInfo.Size;
                             while (0 < remSize) {
-                                int n = fs.Read(buffer, 0, (int)Math.Min((long)bufferSize, remSize));
+                                int n = fs.Read(buffer, 0, (int)Math.Min(bufferSize, remSize));
                                 for (int i = 0; i < n; i++) {
                                     if (buffer[i] == ((byte)'\n')) {
                                         fileAreaInfo.LineCount++;
@@ -157,7 +157,7 @@ namespace Library.IO {
             // search once a line ending has been seen.
             Dictionary<byte, char> lineFeedCodeTo16 = new Dictionary<byte, char>() { { 0x0D, '\r' }, { 0x0A, '\n' } };
             StringBuilder sb = new StringBuilder();
-            byte prevByte1 = 0x00;
+            byte prevByte = 0x00;
 
             // ●文字コードチェック
             // ◎ヘッダーからリードして文字コードを検出する
@@ -217,10 +217,10 @@ namespace Library.IO {
                 }
 
                 // ●改行コードチェック
-                bool isBrake = false;
-                // prevByte1 survives across buffer reads, so a CR LF pair split between two
+                bool isBreak = false;
+                // prevByte survives across buffer reads, so a CR LF pair split between two
                 // buffers is still found.
-                for (; !isBrake;) {
+                for (; !isBreak;) {
                     int readBytes2 = fs.Read(buffer, 0, buffer.Length);
                     if (readBytes2 == 0) {
                         break;
@@ -232,20 +232,20 @@ namespace Library.IO {
                             // A second line-ending byte straight after the first ends the search.
                             // A different byte completes a pair ("\r" then "\n" gives "\r\n"). The
                             // same byte repeated ("\n\n") leaves a single "\n".
-                            if (lineFeedCodeTo16.ContainsKey(prevByte1)) {
-                                if (prevByte1 != buffer[i]) {
+                            if (lineFeedCodeTo16.ContainsKey(prevByte)) {
+                                if (prevByte != buffer[i]) {
                                     sb.Append(lineFeedCodeTo16[buffer[i]]);
                                 }
-                                isBrake = true;
+                                isBreak = true;
                                 break;
                             }
                             sb.Append(lineFeedCodeTo16[buffer[i]]);
-                            prevByte1 = buffer[i];
+                            prevByte = buffer[i];
                         } else {
                             // A non-line-ending byte after one line-ending byte means the line
                             // ending was a single character.
-                            if (lineFeedCodeTo16.ContainsKey(prevByte1)) {
-                                isBrake = true;
+                            if (lineFeedCodeTo16.ContainsKey(prevByte)) {
+                                isBreak = true;
                                 break;
                             }
                         }
@@ -967,11 +967,11 @@ namespace Library.IO {
         public static void Remove(IntPtr handle, string sourceFileName, bool allowUndo = true) {
             // All prompts and error dialogs are turned off, so failures show up only through the
             // return value.
-            FOFlags fOFlags = FOFlags.FOF_SILENT | FOFlags.FOF_NOCONFIRMATION | FOFlags.FOF_FILESONLY | FOFlags.FOF_NOCONFIRMMKDIR | FOFlags.FOF_NOERRORUI;
+            FOFlags flags = FOFlags.FOF_SILENT | FOFlags.FOF_NOCONFIRMATION | FOFlags.FOF_FILESONLY | FOFlags.FOF_NOCONFIRMMKDIR | FOFlags.FOF_NOERRORUI;
             if (allowUndo) {
                 // FOF_ALLOWUNDO sends the file to the recycle bin instead of deleting it
                 // permanently.
-                fOFlags |= FOFlags.FOF_ALLOWUNDO;
+                flags |= FOFlags.FOF_ALLOWUNDO;
             }
 
             SHFILEOPSTRUCT FileOpStruct = new SHFILEOPSTRUCT() {
@@ -979,7 +979,7 @@ namespace Library.IO {
                 wFunc = FOFunc.FO_DELETE,
                 pFrom = sourceFileName + '\0',
                 pTo = null,
-                fFlags = fOFlags,
+                fFlags = flags,
                 fAnyOperationsAborted = false,
                 hNameMappings = System.IntPtr.Zero,
                 lpszProgressTitle = "Remove File"
@@ -1020,7 +1020,7 @@ namespace Library.IO {
                 } else {
                     return;
                 }
-                bool isGrouPOrUserNameExists = false;
+                bool isGroupOrUserNameExists = false;
                 bool isRightsExists = false;
                 // Account names are compared case-insensitively, and inherited rules are included.
                 // Rules whose identity cannot be read as an NTAccount are skipped by the empty
@@ -1028,7 +1028,7 @@ namespace Library.IO {
                 foreach (FileSystemAccessRule r in sec.GetAccessRules(true, true, typeof(NTAccount))) {
                     try {
                         if (((NTAccount)r.IdentityReference).Value.ToLower() == userOrGroup.ToLower()) {
-                            isGrouPOrUserNameExists = true;
+                            isGroupOrUserNameExists = true;
                             // The rights already count as granted only if one rule for the account
                             // holds every requested bit.
                             if ((r.FileSystemRights & rights) == rights) {
@@ -1042,7 +1042,7 @@ namespace Library.IO {
                 // If the account has rules but none covers the rights, AddAccessRule adds the
                 // rights to that account's Allow rules. If the account has no rule at all, the
                 // new rule is added.
-                if (isGrouPOrUserNameExists) {
+                if (isGroupOrUserNameExists) {
                     if (!isRightsExists) {
                         sec?.AddAccessRule(rule);
                         isDirty = true;
@@ -1067,8 +1067,8 @@ namespace Library.IO {
             }
             // The base name is passed as the search pattern, so * and ? in it choose several
             // files. Subfolders are not searched.
-            foreach (string a2 in System.IO.Directory.EnumerateFiles(directoryName, basename, System.IO.SearchOption.TopDirectoryOnly)) {
-                _AddRightsToAccessControl(a2);
+            foreach (string targetFileName in System.IO.Directory.EnumerateFiles(directoryName, basename, System.IO.SearchOption.TopDirectoryOnly)) {
+                _AddRightsToAccessControl(targetFileName);
             }
         }
 
