@@ -746,10 +746,9 @@ namespace pictureTool
             }
 
             // プログラム引数から渡されるデフォルト型を解析
-            public void Parse(string paramRaw)
+            public void Parse(string param)
             {
                 bool failed = true;
-                string param = paramRaw;
                 // Each axis is either "side,offset[unit]" or "anything,center", so every position
                 // has four comma-separated fields, for example "right,10mm,center,center" or
                 // "left,5,top,5%".
