@@ -8,7 +8,7 @@ using SearchOption = Library.IO.SearchOption;
 
 namespace LibraryExample {
     /// <summary>
-    /// Calls each Library job once on files it makes in the folder given, and prints what came back.
+    /// Calls each Library function once on files it makes in the folder given, and prints what came back.
     /// </summary>
     class Program {
         static void Main(string[] args) {

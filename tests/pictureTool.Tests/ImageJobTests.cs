@@ -9,7 +9,7 @@ using Xunit;
 
 namespace pictureTool.Tests {
     /// <summary>
-    /// One test per pictureTool image job, on a 200 x 100 input (96 dpi): rows 0 to 9 green, then the
+    /// One test per pictureTool image operation, on a 200 x 100 input (96 dpi): rows 0 to 9 green, then the
     /// left half blue and the right half red, with a grey (128) block at x 150 to 199, y 80 to 99.
     /// </summary>
     public class ImageJobTests {

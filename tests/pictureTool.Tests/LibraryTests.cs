@@ -10,7 +10,7 @@ using SearchOption = Library.IO.SearchOption;
 
 namespace pictureTool.Tests {
     /// <summary>
-    /// Library's file jobs through its own calls.
+    /// Library's file functions through its own calls.
     /// </summary>
     public class LibraryTests {
         static string Write(string folder, string name, string text, Encoding encoding = null) {

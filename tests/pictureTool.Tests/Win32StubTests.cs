@@ -8,7 +8,7 @@ using SearchOption = Library.IO.SearchOption;
 
 namespace pictureTool.Tests {
     /// <summary>
-    /// Library's jobs that call kernel32 and shell32, served by the stand-ins in stubs/win32.
+    /// Library's functions that call kernel32 and shell32, served by the stand-ins in stubs/win32.
     /// </summary>
     public class Win32StubTests {
         static string Fill() {
