@@ -640,9 +640,9 @@ namespace pictureTool
 						// Each -i value is expanded as a pattern against the top folder only. The
 						// matches are sorted per argument, so the order of the -i arguments is
 						// kept.
-						var l = Library.IO.Folder.GetFiles(arg, Library.IO.SearchOption.TopFolderOnly).ToList();
-						l.Sort(originalSortOrder);
-						inPictureFileNames.AddRange(l);
+						var fileNames = Library.IO.Folder.GetFiles(arg, Library.IO.SearchOption.TopFolderOnly).ToList();
+						fileNames.Sort(originalSortOrder);
+						inPictureFileNames.AddRange(fileNames);
 					}
 
 					// An -i that matches no files stops the run with code 5, even when other
@@ -2703,18 +2703,18 @@ namespace pictureTool
 
 										if (sw.ContainsKey(SWITCH_GAMMA_CORRECTION))
 										{
-											var ia = new ImageAttributes();
+											var imageAttributes = new ImageAttributes();
 											// SetGamma takes the reciprocal, so a user value above
 											// 1 brightens, as the help text states. Example: -gc
 											// 2.0 sets a gamma of 0.5.
-											ia.SetGamma(1 / gammaCorrectionValue);
+											imageAttributes.SetGamma(1 / gammaCorrectionValue);
 											var pf = IsPixelFormatIndexed(bitmap.PixelFormat) ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
 											using (var b = bitmap)
 											{
 												bitmap = new Bitmap(b.Width, b.Height, pf);
 												using (var graphics = Graphics.FromImage(bitmap))
 												{
-													graphics.DrawImage(b, new Rectangle(0, 0, b.Width, b.Height), 0, 0, b.Width, b.Height, GraphicsUnit.Pixel, ia);
+													graphics.DrawImage(b, new Rectangle(0, 0, b.Width, b.Height), 0, 0, b.Width, b.Height, GraphicsUnit.Pixel, imageAttributes);
 												}
 											}
 											bitmapChanged = true;
